@@ -2,7 +2,8 @@
 // PostgreSQL through Npgsql. Every SQL Server database is a PostgreSQL schema, named by the connection
 // string's Initial Catalog, of the one PostgreSQL database that Npgsql opens for the user (the user's
 // own), and a connection's own catalog is its search path. A command's T-SQL is rewritten into
-// PostgreSQL when its text is set: only what the program's queries use.
+// PostgreSQL when its text is set: only what the program's queries use. String parameters compare with
+// int columns as SQL Server compares them through the operators of stubs/schema.sql.
 using Npgsql;
 using System.Data.Common;
 using System.Text.RegularExpressions;
