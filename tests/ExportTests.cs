@@ -77,8 +77,9 @@ namespace CydeRex.Tests
             Assert.Contains("DBG]     9 items exported for store 1", run.Log);
             Assert.Equal(2, run.Archived.Length);
             Assert.Empty(Directory.GetFiles(Path.Combine(run.Dir, "export")));
+            var uploads = Path.Combine("/home", Setting("FtpUser"), Setting("FtpDir"));
             foreach (var file in run.Archived)
-                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine("/home", Setting("FtpUser"), Setting("FtpDir"), Path.GetFileName(file))));
+                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(uploads, Path.GetFileName(file))));
             Assert.All(run.Archived, file => Assert.StartsWith(Header.Replace('|', '\t') + "\n", File.ReadAllText(file)));
             Assert.Equal(new[]
             {
