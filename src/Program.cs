@@ -638,14 +638,9 @@ where
             if (session.Protocol == Protocol.Sftp)
             {
                 var hostKey = ConfigurationManager.AppSettings["FtpHostKey"];
-                // When a fingerprint is given, the SFTP connection is pinned to it. Otherwise any
-                // host key is accepted, and a warning is logged.
+                // The SFTP connection is pinned to the fingerprint, which must be given.
                 if (!string.IsNullOrWhiteSpace(hostKey)) session.SshHostKeyFingerprint = hostKey;
-                else
-                {
-                    Log.Warning("'FtpHostKey' not set in {0}, accepting any SSH host key", configFile);
-                    session.GiveUpSecurityAndAcceptAnySshHostKey = true;
-                }
+                else throw new ArgumentException("'FtpHostKey' not set in " + configFile);
             }
             using (var sess = new Session())
             {

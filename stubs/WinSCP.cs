@@ -27,8 +27,6 @@ namespace WinSCP
         /// "SHA256:"; a leading key type and bit count and trailing '=' may stand in it.
         /// </summary>
         public string SshHostKeyFingerprint { get; set; }
-
-        public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
     }
 
     public class TransferOptions
@@ -56,8 +54,7 @@ namespace WinSCP
                 var sftp = new SftpClient(options.HostName, options.UserName, options.Password);
                 _client = sftp;
                 var expected = options.SshHostKeyFingerprint?.Split(' ').Last().Replace("SHA256:", "").TrimEnd('=');
-                sftp.HostKeyReceived += (_, e) =>
-                    e.CanTrust = options.GiveUpSecurityAndAcceptAnySshHostKey || e.FingerPrintSHA256.TrimEnd('=') == expected;
+                sftp.HostKeyReceived += (_, e) => e.CanTrust = e.FingerPrintSHA256.TrimEnd('=') == expected;
                 sftp.Connect();
                 _put = (local, remote) =>
                 {

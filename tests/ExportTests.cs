@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Xml.Linq;
 using Xunit;
@@ -66,7 +65,7 @@ namespace CydeRex.Tests
         /// The export job with App.config's settings: the rows of each store that the lookup finds (HQ
         /// skipped), prices raised by 10.5% and rounded to 5 and 9, sale prices, sale unit lb for a scale
         /// and a random-weight item, the deposit, the brand cut at '/', '|' out of a description, a price
-        /// multiple of 0 as 1; archived, uploaded and gone from ExportDir.
+        /// multiple of 0 as 1; archived, uploaded to the server that FtpHostKey pins and gone from ExportDir.
         /// </summary>
         [Fact]
         public void ExportsArchivesAndUploadsEachStore()
@@ -147,6 +146,7 @@ namespace CydeRex.Tests
         [InlineData("Stores", "1,x", 0, "FTL]")]
         [InlineData("FtpHost", "", 1, "'FtpHost' not set")]
         [InlineData("FtpHostKey", "SHA256:AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", 1, "FTL]")]
+        [InlineData("FtpHostKey", "", 1, "'FtpHostKey' not set")]
         public void GuardsAndErrorsExitWithMinusOne(string key, string value, int archived, string logged)
         {
             var run = Start((key, value));
@@ -154,16 +154,6 @@ namespace CydeRex.Tests
             Assert.Equal(MinusOne, run.ExitCode);
             Assert.Equal(archived, run.Archived.Length);
             Assert.Contains(logged, run.Log);
-        }
-
-        [Fact]
-        public void FtpHostKeyOfTheServerIsAccepted()
-        {
-            var key = Convert.FromBase64String(File.ReadAllText("/etc/ssh/ssh_host_ed25519_key.pub").Split(' ')[1]);
-            var run = Start(("FtpHostKey", "ssh-ed25519 255 " + Convert.ToBase64String(SHA256.HashData(key))));
-
-            Assert.Equal(0, run.ExitCode);
-            Assert.DoesNotContain("ERR]", run.Log);
         }
 
         [Fact]
