@@ -40,7 +40,7 @@ namespace CydeRex
                         Log.Debug($"prices will be increased by {_priceIncreasePercent:g0}%");
                         // The config value is a percentage, so it is stored as a fraction: 10.5
                         // becomes 0.105 before it is used in Adjust.
-                        _priceIncreasePercent *= new decimal(0.01); // reset to 10.5% to 0.105%
+                        _priceIncreasePercent *= 0.01m; // reset to 10.5% to 0.105%
                     }
                     else Log.Debug($"'PercentIncreasePercent' not set in {file}, prices will not be increased");
                     var round = ConfigurationManager.AppSettings["RoundPricesTo5sAnd9s"];
@@ -120,12 +120,11 @@ namespace CydeRex
         /// </summary>
         private static decimal Adjust(decimal priceAmt, decimal priceMult)
         {
-            var unit1 = Math.Round(priceAmt / priceMult, 2);
-            var increase = Math.Round(unit1 * _priceIncreasePercent, 2);
-            var unitAfter = unit1 + increase;
+            var unit = Math.Round(priceAmt / priceMult, 2);
+            var increase = Math.Round(unit * _priceIncreasePercent, 2);
+            var unitAfter = unit + increase;
             var after = Math.Round(unitAfter * priceMult, 2);
-            var result = Round(after);
-            return result;
+            return Round(after);
         }
 
         private static void CopyToArchive(string file)
@@ -568,8 +567,7 @@ where
         private static string GetOutputFilePath(string dir, string name, string timestamp)
         {
             var fileName = $"{name}_{timestamp}.txt";
-            var path = Path.Combine(dir, fileName);
-            return path;
+            return Path.Combine(dir, fileName);
         }
 
         /// <summary>
@@ -594,7 +592,7 @@ where
             else
             {
                 var enabled = cn.Query<StoreConfigPoco>("SELECT * FROM StoreConfig WHERE SoftwareVersion<>'HQ' ORDER BY StoreId").ToList();
-                foreach (var store in enabled) stores.Add((int)store.StoreId);
+                foreach (var store in enabled) stores.Add(store.StoreId);
             }
             return stores;
         }
