@@ -521,16 +521,16 @@ where
                     {
                         // SalePrice
                         var lowBatchPrice = batchPrices.Where(lp => lp.Upc == upc).FirstOrDefault();
-                        var priceAmt2 = 0m;
+                        var salePrice = 0m;
                         if (lowBatchPrice != null && lowBatchPrice.PriceAmt > 0)
-                            priceAmt2 = Adjust(lowBatchPrice.UnitPrice, 1);
+                            salePrice = Adjust(lowBatchPrice.UnitPrice, 1);
 
                         // A sale price is written only when it is positive and strictly below the
                         // adjusted regular unit price. Otherwise the three sale columns are left
                         // empty, and the two tabs keep the column count.
-                        if (priceAmt2 > 0m && priceAmt2 < unitPrice)
+                        if (salePrice > 0m && salePrice < unitPrice)
                         {
-                            sw.Write($"{priceAmt2:f3}{'\t'}");
+                            sw.Write($"{salePrice:f3}{'\t'}");
                             sw.Write($"{lowBatchPrice.StartDate:MM/dd/yyyy}{'\t'}");
                             sw.Write($"{lowBatchPrice.EndDate:MM/dd/yyyy}");
                         }
@@ -626,18 +626,18 @@ where
             if (string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["FtpUser"])) throw new ArgumentException("'FtpUser' not set in " + configFile);
             if (string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["FtpPass"])) throw new ArgumentException("'FtpPass' not set in " + configFile);
             var fi = new FileInfo(priceFilePath);
-            var session = new SessionOptions
+            var sessionOptions = new SessionOptions
             {
                 HostName = ConfigurationManager.AppSettings["FtpHost"],
                 UserName = ConfigurationManager.AppSettings["FtpUser"],
                 Password = ConfigurationManager.AppSettings["FtpPass"],
                 Protocol = (Protocol)Enum.Parse(typeof(Protocol), ConfigurationManager.AppSettings["FtpProtocol"])
             };
-            if (session.Protocol == Protocol.Sftp)
+            if (sessionOptions.Protocol == Protocol.Sftp)
             {
                 var hostKey = ConfigurationManager.AppSettings["FtpHostKey"];
                 // The SFTP connection is pinned to the fingerprint, which must be given.
-                if (!string.IsNullOrWhiteSpace(hostKey)) session.SshHostKeyFingerprint = hostKey;
+                if (!string.IsNullOrWhiteSpace(hostKey)) sessionOptions.SshHostKeyFingerprint = hostKey;
                 else throw new ArgumentException("'FtpHostKey' not set in " + configFile);
             }
             using (var sess = new Session())
@@ -650,7 +650,7 @@ where
                 Log.Debug("upload path is {0}", dir);
 
                 Log.Debug("connecting");
-                sess.Open(session);
+                sess.Open(sessionOptions);
                 Log.Debug("uploading");
                 // The last argument being true removes the local file after a successful transfer.
                 // The archive copy is the one that remains.
